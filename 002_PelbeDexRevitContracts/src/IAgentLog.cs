@@ -1,0 +1,1 @@
+using System; namespace PelbeDex.Revit.Contracts; public interface IAgentLog{void Trace(string message);void Debug(string message);void Info(string message);void Warn(string message);void Error(string message,Exception exception=null);}

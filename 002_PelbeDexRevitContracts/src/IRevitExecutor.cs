@@ -1,0 +1,1 @@
+using System;using System.Threading;using System.Threading.Tasks;using Autodesk.Revit.UI; namespace PelbeDex.Revit.Contracts; public interface IRevitExecutor{Task<T> RunOnRevitAsync<T>(Func<UIApplication,T> action,CancellationToken cancellationToken=default);}
