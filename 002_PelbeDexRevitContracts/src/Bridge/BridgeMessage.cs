@@ -2,7 +2,6 @@ namespace PelbeDex.Revit.Contracts.Bridge;
 using System;
 using System.Collections.Generic;
 
-using PelbeDex.RemoteTools.Bridge;
 /// <summary>
 /// Builds every outgoing and incoming envelope stamped with the current protocol version and
 /// matching type string.
