@@ -120,8 +120,8 @@ public class InstallationService
         // normalized form is stored later.
         if (!RevitSystemAccessKey.TryNormalize(userToken, out var normalizedUserToken))
         {
-            Log("[WARN] User Token validation failed; expected UUID or rsnbim_ai_ token.");
-            throw new InvalidOperationException("User Token должен быть UUID или начинаться с rsnbim_ai_.");
+            Log("[WARN] User Token validation failed; expected UUID or elteno_ai_ token.");
+            throw new InvalidOperationException("User Token должен быть UUID или начинаться с elteno_ai_.");
         }
 
         // Checked before deleting and extracting, since Revit holds the loaded add-in DLL open.
