@@ -22,6 +22,7 @@ internal static class UserFolders
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", RoamingAppData);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalAppData);
         Reset();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);
     }
 
     /// <summary>Empties both user folders and leaves them in place.</summary>
