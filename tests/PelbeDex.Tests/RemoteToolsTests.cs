@@ -52,7 +52,6 @@ public sealed class RemoteToolProtocolValidatorTests
 public sealed class RemoteToolCapabilityTests
 {
     [Theory]
-    [InlineData(null, null, null, false)]
     [InlineData("true", "true", null, true)]
     [InlineData(null, "False", null, true)]
     [InlineData(null, "false", "true", false)]

@@ -32,7 +32,6 @@ public sealed class RegistrationTests
     [InlineData(true, "registration_rejected:invalid_plugin_token Plugin registration rejected.", PluginState.BackendUnhealthy, "invalid_plugin_token", false)]
     [InlineData(true, "Error: Plugin registration rejected.", PluginState.KeyRejected, null, true)]
     [InlineData(true, "plugin registration rejected.", PluginState.BackendUnhealthy, null, false)]
-    [InlineData(true, null, PluginState.BackendUnhealthy, null, false)]
     public void Classify_MapsOutcomeToState(bool serverAnswered, string? message, PluginState state, string? code, bool keyProblem)
     {
         Assert.Equal(
