@@ -129,7 +129,7 @@ public sealed class BridgeMessageTests
         Assert.Equal(new BridgeEnvelope<PromptPayload>(BridgeProtocol.Version, "prompt", new PromptPayload("m2", "Привет", "chat-1")), prompt);
         Assert.Equal(new BridgeEnvelope<SettingsPayload>(BridgeProtocol.Version, "settings", new SettingsPayload("key", "D:/out", "C:/default", true)), settings);
         Assert.Equal(BridgeMessageTypes.FilePicked, BridgeMessage.FilePicked(cancelled: true, "p1").Type);
-        Assert.Equal(BridgeMessageTypes.ToolResult, BridgeMessage.ToolResult("m3", "c1", result: null).Type);
+        Assert.Equal(BridgeMessageTypes.ToolResult, BridgeMessage.ToolResult("m3", "c1", result: "ok").Type);
         Assert.Equal(BridgeMessageTypes.ChatDeleted, BridgeMessage.ChatDeleted("chat-1").Type);
     }
 }
