@@ -59,6 +59,15 @@ public sealed class InstallationServiceTests
     }
 
     [Fact]
+    public void Install_SettingsNotSaved_Fails()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(RevitSettingsDefaults.SettingsFilePath)!);
+        File.WriteAllText(RevitSettingsDefaults.SettingsFilePath, "{\"REVIT_AGENT_ENABLE_DYNAMIC_CODE\": true}");
+
+        Assert.Throws<InvalidOperationException>(() => _service.Install(UserKey, ["2025"]));
+    }
+
+    [Fact]
     public void Install_RejectedToken_WritesNothing()
     {
         var ex = Assert.Throws<InvalidOperationException>(() => _service.Install("rsnbim_ai_abc", ["2025"]));

@@ -251,9 +251,10 @@ public class InstallationService
         }
         catch (Exception ex)
         {
-            // Settings and registry failures only log a warning: the add-in files are already in
-            // place, and the install still reports success.
-            Log($"[WARN] Не удалось обновить settings.json: {ex.Message}");
+            // Without the saved key and EULA hash the add-in cannot authenticate, so the install
+            // fails here; only a registry failure below is a warning.
+            Log($"[ERROR] Не удалось обновить settings.json: {ex.Message}");
+            throw new InvalidOperationException($"Не удалось сохранить ключ пользователя в settings.json: {ex.Message}", ex);
         }
 
         // 4. Register in Uninstall list (HKCU)
