@@ -129,7 +129,7 @@ public sealed record PluginStateSnapshot
         PluginState.KeyRejected => KeyRejected(consecutiveKeyRejections, detail),
         PluginState.BackendUnhealthy => BackendUnhealthy(detail, consecutiveKeyRejections),
         PluginState.BackendUnreachable => BackendUnreachable(detail, consecutiveKeyRejections),
-        PluginState.Connecting => Connecting(consecutiveKeyRejections),
+        PluginState.Connecting => Connecting(consecutiveKeyRejections, detail),
         _ => throw new ArgumentOutOfRangeException(
             nameof(state),
             state,
