@@ -11,10 +11,10 @@ public static class RemoteToolProtocolValidator
     /// </summary>
     public static RemoteToolProtocolValidationResult ValidateProtocolVersion(int protocolVersion)
     {
-        return protocolVersion == 1
+        return protocolVersion == RemoteToolProtocol.CurrentVersion
             ? RemoteToolProtocolValidationResult.Valid
             : RemoteToolProtocolValidationResult.Invalid(
-                $"unsupported protocol version {protocolVersion}; expected {1}");
+                $"unsupported protocol version {protocolVersion}; expected {RemoteToolProtocol.CurrentVersion}");
     }
 
     public static RemoteToolProtocolValidationResult ValidateManifest(RemoteToolManifest manifest)

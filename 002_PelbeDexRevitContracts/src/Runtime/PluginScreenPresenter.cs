@@ -121,7 +121,7 @@ public static class PluginScreenPresenter
                 CultureInfo.InvariantCulture,
                 " Попытка {0} из {1}.",
                 snapshot.ConsecutiveKeyRejections + 1,
-                5);
+                RegistrationRetryPolicy.MaxKeyRejections);
         }
 
         // No primary action: this screen offers no button while connecting.
