@@ -129,7 +129,7 @@ public partial class App : System.Windows.Application
             // the same file.
             var path = Path.Combine(directory, $"installer-crash-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}.log");
             var content = new StringBuilder()
-                .AppendLine($"[FIX:installer-startup] Fatal installer error. stage={stage}")
+                .AppendLine($"Fatal installer error. stage={stage}")
                 .AppendLine($"TimestampUtc={DateTimeOffset.UtcNow:O}")
                 .AppendLine($"ProcessPath={Environment.ProcessPath}")
                 .AppendLine($"OS={Environment.OSVersion}")

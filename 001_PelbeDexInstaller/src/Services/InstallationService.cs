@@ -142,7 +142,7 @@ public class InstallationService
         // Resolved before the loop so an EULA problem in the payload aborts the install before any
         // year is extracted.
         var acceptedEula = RevitPayloadEula.ResolveAccepted(payloadBytes, selectedYears);
-        Log($"[FIX:installer-eula] Verified installer EULA from payload; years={string.Join(",", selectedYears)}; eulaHashResolved=True.");
+        Log($"Verified installer EULA from payload; years={string.Join(",", selectedYears)}; eulaHashResolved=True.");
         Log($"Выбранные версии Revit: {string.Join(", ", selectedYears)}.");
         foreach (var year in selectedYears)
         {
@@ -154,7 +154,7 @@ public class InstallationService
             }
 
             var installDir = Path.Combine(localAppData, "PelbeDex", "Revit", year);
-            Log($"[FIX] Resolved install root after PelbeDex rename: {installDir}");
+            Log($"Resolved install root: {installDir}");
             Log($"Распаковка файлов для Revit {year}; source=payload/{year}; destination={installDir}");
             // Old files are removed so stale DLLs from a previous build cannot mix with the new
             // payload; a failed delete is only logged and extraction then overwrites what it can.
@@ -246,7 +246,7 @@ public class InstallationService
             };
             var output = JsonSerializer.Serialize(merged, options);
             File.WriteAllText(settingsFile, output, Encoding.UTF8);
-            Log($"[FIX:installer-settings] settings.json updated; path={settingsFile}; systemAccessKeySaved=True; eulaAcceptedHashSaved=True; removedObsoleteKeys={FormatKeyList(removedObsoleteKeys)}.");
+            Log($"settings.json updated; path={settingsFile}; systemAccessKeySaved=True; eulaAcceptedHashSaved=True; removedObsoleteKeys={FormatKeyList(removedObsoleteKeys)}.");
             Log($"Ключ пользователя успешно сохранен в: {settingsFile}");
         }
         catch (Exception ex)
