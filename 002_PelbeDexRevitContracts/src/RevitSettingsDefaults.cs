@@ -120,7 +120,7 @@ namespace PelbeDex.Revit.Contracts
         /// Resolved once per process from the roaming ApplicationData folder.
         /// </summary>
         public static string SettingsFilePath { get; } = Path.Combine(
-            Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "PelbeDex", "Revit", "settings.json");
 
         /// <summary>Default export directory; a sibling of settings.json.</summary>

@@ -539,7 +539,7 @@ public class InstallationService
         uninstallKey.SetValue("UninstallString", $"\"{exePath}\" /uninstall");
         uninstallKey.SetValue("DisplayVersion", "1.0.0");
         uninstallKey.SetValue("Publisher", "PelbeDex");
-        uninstallKey.SetValue("DisplayIcon", exePath ?? "");
+        uninstallKey.SetValue("DisplayIcon", exePath);
         uninstallKey.SetValue("NoModify", 1);
         uninstallKey.SetValue("NoRepair", 1);
     }

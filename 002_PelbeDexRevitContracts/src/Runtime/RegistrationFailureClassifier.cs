@@ -35,9 +35,9 @@ public static class RegistrationFailureClassifier
         }
 
         // A specific, machine-reported reason is authoritative.
-        if (PelbeDex.RemoteTools.RevitRegistrationRejection.TryParseCode(failureMessage, out var reasonCode))
+        if (RevitRegistrationRejection.TryParseCode(failureMessage, out var reasonCode))
         {
-            var keyProblem = PelbeDex.RemoteTools.RevitRegistrationRejection.IsAccessKeyProblem(reasonCode);
+            var keyProblem = RevitRegistrationRejection.IsAccessKeyProblem(reasonCode);
             return new RegistrationFailureClassification(
                 keyProblem ? PluginState.KeyRejected : PluginState.BackendUnhealthy,
                 reasonCode,
